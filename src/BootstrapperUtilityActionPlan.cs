@@ -31,6 +31,7 @@ namespace Intel.My.Bootstrapper.UX
             BSUtility1560UpgradeCleanup oemCleanupAction = new BSUtility1560UpgradeCleanup();
 
             BSUtilityWindowsUpdateCleanup windowsUpdateCleanupAction = new BSUtilityWindowsUpdateCleanup();
+            BSUtilityPublishDellSettings publishDellSettingsAction = new BSUtilityPublishDellSettings();
 
             _actionTypeMap = new Dictionary<string, Type>();
             // Dictionary.Add throws on a repeated key, so two action types sharing a TypeId would
@@ -41,6 +42,7 @@ namespace Intel.My.Bootstrapper.UX
             _actionTypeMap.Add(removedOrphanAction.TypeId, removedOrphanAction.GetType());
             _actionTypeMap.Add(oemCleanupAction.TypeId, oemCleanupAction.GetType());
             _actionTypeMap.Add(windowsUpdateCleanupAction.TypeId, windowsUpdateCleanupAction.GetType());
+            _actionTypeMap.Add(publishDellSettingsAction.TypeId, publishDellSettingsAction.GetType());
 
             _sequenceTable = new Dictionary<string, List<BootstrapperUtilityAction>>();
         }

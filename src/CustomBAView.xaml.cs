@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using Intel.My.Bootstrapper.UX.Models;
 using Intel.My.Bootstrapper.UX.ViewModel;
+using Intel.My.Globalization;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using LogLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel;
 

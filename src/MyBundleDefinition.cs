@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Diagnostics;
 using System.Collections.Generic;
+using Intel.My.Globalization;
 using Intel.My.Bootstrapper.UX.Models;
 
 namespace Intel.My.Bootstrapper.UX
