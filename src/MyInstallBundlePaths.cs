@@ -20,12 +20,20 @@ namespace Intel.My.Bootstrapper.UX
 
         public static string HardwareDefinitionLibPath
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(MyInstallBundlePaths).Assembly.Location), "MyHardwareDetection.dll"); }
+            get { return Path.Combine(AssemblyFolder, "MyHardwareDetection.dll"); }
         }
 
         public string StartupPath
         {
-            get { return Path.GetDirectoryName(typeof(MyInstallBundlePaths).Assembly.Location); }
+            get { return AssemblyFolder; }
+        }
+
+        /// <summary>
+        /// The folder the bootstrapper assembly was loaded from, also when it runs from a shadow copy.
+        /// </summary>
+        private static string AssemblyFolder
+        {
+            get { return Path.GetDirectoryName(new Uri(typeof(MyInstallBundlePaths).Assembly.CodeBase).LocalPath); }
         }
 
         public string BundleDefinitionPath

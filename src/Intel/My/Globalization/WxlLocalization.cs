@@ -50,7 +50,7 @@ namespace Intel.My.Globalization
                 return;
             }
 
-            string startupPath = Path.GetDirectoryName(typeof(WxlLocalization).Assembly.Location);
+            string startupPath = Path.GetDirectoryName(new Uri(typeof(WxlLocalization).Assembly.CodeBase).LocalPath);
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(Path.Combine(startupPath, files[culture]));
