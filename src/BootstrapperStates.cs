@@ -584,7 +584,7 @@ namespace Intel.My.Bootstrapper.UX
                         MyFeaturePlan fplan = plan.Features[featureId];
                         if (fplan.SelectableFeatureState != null && fplan.SelectableFeatureState.Selected == false)
                         {
-                            _bootstrapperAppData.AddFeatureExclusion(fplan.SelectableFeatureState.Id);
+                            _bootstrapperAppData.AddFeatureExclusion(featureId);
                         }
                     }
                 }
