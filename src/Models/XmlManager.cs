@@ -114,8 +114,8 @@ namespace Intel.My.Bootstrapper.UX.Models
             //Find the specified element in the XmlDocument object and create a new XmlElemnt object.
             XmlElement elementToEncrypt = Doc.GetElementsByTagName(ElementName)[0] as XmlElement;
 
-            //Throw an XmlException if the element was not found.
-            if (elementToEncrypt == null)
+            //Throw an XmlException if the element was not found, or if it is already an EncryptedData element.
+            if (elementToEncrypt == null || elementToEncrypt.Name == "EncryptedData")
             {
                 // A missing target plus an existing EncryptedData element is read as an
                 // already-encrypted document, so callers can tell it apart from a real missing
