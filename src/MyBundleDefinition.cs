@@ -223,6 +223,7 @@ namespace Intel.My.Bootstrapper.UX
                             foreach (SelectableFeature orphan in orphanedFeatures[fi.Id])
                             {
                                 fi.AddChildFeature(orphan);
+                                AdoptOrphanedFeatures(orphan, orphanedFeatures);
                             }
                             orphanedFeatures[fi.Id].Clear();
                             orphanedFeatures.Remove(fi.Id);
@@ -245,6 +246,7 @@ namespace Intel.My.Bootstrapper.UX
                                 foreach (SelectableFeature orphan in orphanedFeatures[fi.Id])
                                 {
                                     fi.AddChildFeature(orphan);
+                                    AdoptOrphanedFeatures(orphan, orphanedFeatures);
                                 }
                                 orphanedFeatures[fi.Id].Clear();
                                 orphanedFeatures.Remove(fi.Id);
@@ -433,6 +435,24 @@ namespace Intel.My.Bootstrapper.UX
                             _Variables_EngineVersions.Add(new ConditionalVariable(id, val, condition));
                         }
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Attaches the features parked under this feature's id, and theirs in turn, so that a child
+        /// parked before its parent was placed joins it.
+        /// </summary>
+        private static void AdoptOrphanedFeatures(SelectableFeature parent, Dictionary<string, List<SelectableFeature>> orphanedFeatures)
+        {
+            if (orphanedFeatures.ContainsKey(parent.Id))
+            {
+                List<SelectableFeature> orphans = orphanedFeatures[parent.Id];
+                orphanedFeatures.Remove(parent.Id);
+                foreach (SelectableFeature orphan in orphans)
+                {
+                    parent.AddChildFeature(orphan);
+                    AdoptOrphanedFeatures(orphan, orphanedFeatures);
                 }
             }
         }
