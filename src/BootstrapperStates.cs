@@ -348,6 +348,7 @@ namespace Intel.My.Bootstrapper.UX
                 }
 
                 // Apply legacy feature migration settings...
+                if (_bundle.Definition.UpgradeCompatibility != null)
                 foreach (KeyValuePair<string, LegacyFeatureState> pair in _bundle.Definition.UpgradeCompatibility.MigrateLegacyFeatures)
                 {
                     SelectableFeature loopSF = _bundle.Definition.GetSelectableFeatureById(pair.Key);

@@ -179,6 +179,29 @@ namespace Intel.My.Bootstrapper.UX.Tests
         }
 
         [Fact]
+        public void ADefinitionWithoutUpgradeCompatibilityDetectsAndPlans()
+        {
+            string path = Path.Combine(BundleFixture.StartupPath, "MyBundleDefinition.xml");
+            string definition = File.ReadAllText(path);
+            try
+            {
+                File.WriteAllText(path, definition.Remove(definition.IndexOf("<UpgradeCompatibility>"),
+                    definition.IndexOf("<Variables>") - definition.IndexOf("<UpgradeCompatibility>")));
+                using (BundleFixture bundle = new BundleFixture())
+                {
+                    TestApplication app;
+                    MyInstallBundle model = bundle.RunSilently(LaunchAction.Install, "", out app);
+                    Assert.Null(model.Definition.UpgradeCompatibility);
+                    Assert.Equal(FeatureState.Local, app.FeatureRequests["Tools"]);
+                }
+            }
+            finally
+            {
+                File.WriteAllText(path, definition);
+            }
+        }
+
+        [Fact]
         public void ModeSwitchesChangeThePlan()
         {
             using (BundleFixture bundle = new BundleFixture())
