@@ -24,6 +24,11 @@ namespace Intel.My.Bootstrapper.UX.ViewModel
             Repair = new DelegateCommand(() => Apply(LaunchAction.Repair));
             Uninstall = new DelegateCommand(() => Apply(LaunchAction.Uninstall));
             _model.Notification += OnNotification;
+            // Run creates the view model after detection has started, so it may already be over.
+            if (_model.State >= InstallBundleState.Ready && _model.ErrorMessage == null)
+            {
+                LoadFeatures();
+            }
         }
 
         public string Title
@@ -98,8 +103,15 @@ namespace Intel.My.Bootstrapper.UX.ViewModel
             settings.SaveXmlFile(path, "MyInstallerSettings");
         }
 
+        /// <summary>
+        /// Acts only while detection is done and nothing is planned yet.
+        /// </summary>
         private void Apply(LaunchAction action)
         {
+            if (_model.State != InstallBundleState.Ready)
+            {
+                return;
+            }
             _model.BundlePlan.ApplyUserSelectableFeatures(_userFeatures);
             _model.Plan(action);
         }
@@ -108,13 +120,18 @@ namespace Intel.My.Bootstrapper.UX.ViewModel
         {
             if (e.NotificationType == MyBundleNotificationType.DetectComplete)
             {
-                _userFeatures = _model.BundlePlan.GetUserSelectableFeatures();
-                Features = BuildNodes(_userFeatures, null);
-                SignalPropertyChanged("Features");
-                SignalPropertyChanged("IsInstalled");
+                LoadFeatures();
             }
             SignalPropertyChanged("Progress");
             SignalPropertyChanged("Message");
+        }
+
+        private void LoadFeatures()
+        {
+            _userFeatures = _model.BundlePlan.GetUserSelectableFeatures();
+            Features = BuildNodes(_userFeatures, null);
+            SignalPropertyChanged("Features");
+            SignalPropertyChanged("IsInstalled");
         }
 
         private static SelectableFeatureViewModelNodeList BuildNodes(Dictionary<string, SelectableFeatureStateSettingNode> nodes, SelectableFeatureViewModelNode parent)

@@ -11,14 +11,19 @@ namespace Intel.My.Bootstrapper.UX.Tests
     /// </summary>
     public class ViewModelTests
     {
+        /// <summary>
+        /// Run's order: launch conditions, detection when they pass, then the view model.
+        /// </summary>
         private static MyBootstrapperViewModel Detect(BundleFixture bundle, string commandLine, out TestApplication app)
         {
             MyInstallBundle model = bundle.CreateModel(LaunchAction.Install, Display.Full, commandLine, out app);
-            MyBootstrapperViewModel viewModel = new MyBootstrapperViewModel(model);
             model.EvaluateLaunchConditions();
-            model.DetectBundleInstallState();
-            Assert.True(app.Detected.WaitOne(20000), "detection did not complete");
-            return viewModel;
+            if (model.State == InstallBundleState.Initializing)
+            {
+                model.DetectBundleInstallState();
+                Assert.True(app.Detected.WaitOne(20000), "detection did not complete");
+            }
+            return new MyBootstrapperViewModel(model);
         }
 
         [Fact]
@@ -57,6 +62,22 @@ namespace Intel.My.Bootstrapper.UX.Tests
                 bundle.Burn.Apply(IntPtr.Zero);
                 Assert.True(app.Applied.WaitOne(20000), "apply did not complete");
                 Assert.Equal("Setup completed successfully.", viewModel.Message);
+            }
+        }
+
+        [Fact]
+        public void AfterAFailedLaunchConditionInstallPlansNothing()
+        {
+            using (BundleFixture bundle = new BundleFixture())
+            {
+                bundle.Burn.SetVariableVersion("VersionNT", Engine.VersionToLong(new Version(6, 0, 0, 0)));
+                TestApplication app;
+                MyBootstrapperViewModel viewModel = Detect(bundle, "", out app);
+                Assert.Equal("My Wireless Software does not support this version of Windows.", viewModel.Message);
+                Assert.Empty(viewModel.Features);
+
+                viewModel.Install.Execute(null);
+                Assert.False(app.Planned.WaitOne(1000), "a plan was asked for");
             }
         }
 
