@@ -130,9 +130,9 @@ namespace Intel.My.Bootstrapper.UX
             {
                 if (0 == RegCreateKeyEx((UIntPtr)hive, key, 0, null, RegOption.NonVolatile, RegSAM.WOW64_64Key | RegSAM.AllAccess, UIntPtr.Zero, out hiveKeyHandle, out result))
                 {
-                    // The size counts two bytes per character plus a terminator. For "abc" the
-                    // size is 8.
-                    Int32 size = 2 * (value.Length + 1);
+                    // The data is marshaled as an ANSI string, so the size counts its bytes in
+                    // the ANSI code page plus a terminator. For "abc" the size is 4.
+                    Int32 size = System.Text.Encoding.Default.GetByteCount(value) + 1;
                     if( 0 == RegSetValueEx(hiveKeyHandle, name, 0, RegistryValueKind.String, value, size))
                     {
                         success = true;
