@@ -219,14 +219,13 @@ namespace Intel.My.Bootstrapper.UX.Models
             //Decrypt the element using the symmetric key.
             try
             {
-                // A failure here is swallowed, so a wrong key or corrupt data leaves the document
-                // unchanged with no error to the caller.
                 decryptedElement = exml.DecryptData(edElement, DecrAlg);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // we assume failure here is because there was no valid symetric key in xml
-                // so doc was not encrypted
+                // The document holds EncryptedData, so a failure here means a wrong key or corrupt
+                // data; the caller must not go on with the document still encrypted.
+                throw new CryptographicException("The EncryptedData element could not be decrypted.", e);
             }
 
             //Replace the encryptedData element with the plaintext XML element.
