@@ -324,7 +324,7 @@ namespace Intel.My.Bootstrapper.UX.Models
                     XmlValidator.SetValidAttributes(hwidNode, new string[] { "TargetConfigurationId" });
                     string ConfigurationId = XmlValidator.GetAttribute(hwidNode, "TargetConfigurationId", true, null);
                     string id = XmlValidator.GetValue(hwidNode, null, true, null);
-                    if (!string.IsNullOrEmpty(ConfigurationId) && !string.IsNullOrEmpty(id))
+                    if (!string.IsNullOrEmpty(ConfigurationId) && !string.IsNullOrEmpty(id) && _ConfigurationSet.ContainsKey(ConfigurationId))
                     {
                         //this is okay, but not as readable, and may not make sense to an installer maintainer if they see HWID's that aren't inside a "HardwareSet"
                         _HardwareIdToConfigIdMap.Add(id, ConfigurationId);
