@@ -336,8 +336,7 @@ namespace Intel.My.Bootstrapper.UX
         {
             get
             {
-                // The result is cached until an exclusion changes. Calling LoadXml after the first
-                // read does not set this flag, so the cached value can stay in use afterwards.
+                // The result is cached until an exclusion changes or LoadXml reads a manifest.
                 if(_recalculateRequiredDriveSpace == true)
                 {
                     _requiredDriveSpace = GetRequiredDiskSpace();
@@ -472,6 +471,7 @@ namespace Intel.My.Bootstrapper.UX
 
             // Save tree to member
             _featureTree = _tempTree;
+            _recalculateRequiredDriveSpace = true;
         }
 
         

@@ -317,7 +317,10 @@ namespace Intel.My.Bootstrapper.UX
             }
 
             if (bSuccess == false)
+            {
+                local.Dispose();
                 local = null;            // release safe handle
+            }
 
             this._singletonInstallLock = local;
 

@@ -40,6 +40,8 @@ namespace Intel.My.Bootstrapper.UX.Models
         public PackageParams(PackageParams src)
         {
             _packageid = src._packageid;
+            _name = src._name;
+            _desc = src._desc;
             _enableRepair = src._enableRepair;
             _enableUninstall = src._enableUninstall;
             Properties = new Dictionary<string, string>(src.Properties);
