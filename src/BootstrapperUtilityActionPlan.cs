@@ -94,8 +94,7 @@ namespace Intel.My.Bootstrapper.UX
                             if (_actionTypeMap.ContainsKey(actionNode.Name))
                             {
                                 // Construct action of appropriate type and load XML data
-                                object actionObject = Activator.CreateInstance(_actionTypeMap[actionNode.Name]);
-                                BootstrapperUtilityAction action = (BootstrapperUtilityAction)actionObject;
+                                BootstrapperUtilityAction action = (BootstrapperUtilityAction)Activator.CreateInstance(_actionTypeMap[actionNode.Name]);
                                 action.LoadXml(actionNode);
                                 actions.Add(action);
                             }

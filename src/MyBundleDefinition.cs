@@ -379,7 +379,7 @@ namespace Intel.My.Bootstrapper.UX
                         // is stored.
                         try
                         {
-                            long number = Int64.Parse(val);
+                            Int64.Parse(val);
                         }
                         catch(Exception)
                         {
@@ -420,7 +420,7 @@ namespace Intel.My.Bootstrapper.UX
                         // example "1.2".
                         try
                         {
-                            Version v = new Version(val);
+                            new Version(val);
                         }
                         catch(Exception)
                         {

@@ -225,9 +225,8 @@ namespace Intel.My.Bootstrapper.UX.Models
             {
                 PackageNode.SetAttribute("EnableUninstall", "False");
             }
-            string innerPropertyString = PropertyString;
             XmlElement PropertiesPlaceholder = saveDoc.CreateElement("Properties");
-            PropertiesPlaceholder.InnerText = innerPropertyString;
+            PropertiesPlaceholder.InnerText = PropertyString;
             PackageNode.AppendChild(PropertiesPlaceholder);
             packageParametersNode.AppendChild(PackageNode);
         }
