@@ -420,7 +420,7 @@ namespace Intel.My.Bootstrapper.UX
             WixPackageFeatureInfo feature;
             // The tree is built in a local dictionary and only replaces _featureTree at the end,
             // so a throw partway through leaves the previous tree in place.
-            Dictionary<string, WixPackageFeatureInfo> _tempTree = new Dictionary<string, WixPackageFeatureInfo>();
+            Dictionary<string, WixPackageFeatureInfo> tempTree = new Dictionary<string, WixPackageFeatureInfo>();
             List<WixPackageFeatureInfo> featureOrphans = new List<WixPackageFeatureInfo>();
             
             foreach (XmlNode node in featureNodeList)
@@ -429,7 +429,7 @@ namespace Intel.My.Bootstrapper.UX
                 // An empty Parent marks a top-level feature. A duplicate top-level Feature id
                 // makes Add throw.
                 if (feature.Parent.Length == 0) // top level features
-                    _tempTree.Add(feature.Feature, feature);
+                    tempTree.Add(feature.Feature, feature);
                 else
                     featureOrphans.Add(feature);
             }
@@ -449,7 +449,7 @@ namespace Intel.My.Bootstrapper.UX
 
                 foreach (WixPackageFeatureInfo orphan in featureOrphans)
                 {
-                    if (addFeatureToFeatureTree(orphan, _tempTree))
+                    if (addFeatureToFeatureTree(orphan, tempTree))
                     {
                         processedOrphans.Add(orphan);
                         addedOrphan = true;
@@ -470,7 +470,7 @@ namespace Intel.My.Bootstrapper.UX
                 System.Diagnostics.Debug.WriteLine("Unable to Parse All Packages");
 
             // Save tree to member
-            _featureTree = _tempTree;
+            _featureTree = tempTree;
             _recalculateRequiredDriveSpace = true;
         }
 

@@ -322,12 +322,12 @@ namespace Intel.My.Bootstrapper.UX.Models
                 foreach (XmlNode hwidNode in hwidNodeList)
                 {
                     XmlValidator.SetValidAttributes(hwidNode, new string[] { "TargetConfigurationId" });
-                    string ConfigurationId = XmlValidator.GetAttribute(hwidNode, "TargetConfigurationId", true, null);
+                    string sConfigId = XmlValidator.GetAttribute(hwidNode, "TargetConfigurationId", true, null);
                     string id = XmlValidator.GetValue(hwidNode, null, true, null);
-                    if (!string.IsNullOrEmpty(ConfigurationId) && !string.IsNullOrEmpty(id) && _ConfigurationSet.ContainsKey(ConfigurationId))
+                    if (!string.IsNullOrEmpty(sConfigId) && !string.IsNullOrEmpty(id) && _ConfigurationSet.ContainsKey(sConfigId))
                     {
                         //this is okay, but not as readable, and may not make sense to an installer maintainer if they see HWID's that aren't inside a "HardwareSet"
-                        _HardwareIdToConfigIdMap.Add(id, ConfigurationId);
+                        _HardwareIdToConfigIdMap.Add(id, sConfigId);
                     }
                 }
             }
